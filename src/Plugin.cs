@@ -50,7 +50,7 @@ namespace Gathering
             Chests = Config.Bind("Sources", "Chests", true, "Apply to chests and the other loot containers of the world (TreasureChest: chests, junk piles, stashes...).");
 
             var harmony = new Harmony(GUID);
-            harmony.PatchAll(typeof(GatherPatches));
+            harmony.CreateClassProcessor(typeof(GatherPatches)).Patch();
             // The coroutine's MoveNext is found by name at runtime, so this transpiler is applied
             // here rather than through attributes.
             harmony.Patch(GatherPatches.InteractCoroutine(), transpiler: new HarmonyMethod(typeof(GatherPatches), nameof(GatherPatches.HoldTimes)));
@@ -63,7 +63,7 @@ namespace Gathering
     internal static class GatherPatches
     {
         private const float VanillaHoldThreshold = 0.4f;
-        private const float TorsoHeight = 0.9f;
+        internal const float TorsoHeight = 0.9f;
         private const float VerticalReach = 2f;
 
         private const int MiningPick = 2120050;
@@ -77,7 +77,7 @@ namespace Gathering
         /// </summary>
         private static readonly Collider[] s_hits = new Collider[256];
         private static readonly Dictionary<InteractionTriggerBase, float> s_found = new Dictionary<InteractionTriggerBase, float>();
-        private static readonly AccessTools.FieldRef<Character, InteractionTriggerBase> s_lastInteractable
+        internal static readonly AccessTools.FieldRef<Character, InteractionTriggerBase> s_lastInteractable
             = AccessTools.FieldRefAccess<Character, InteractionTriggerBase>("m_lastInteractable");
         private static readonly AccessTools.FieldRef<InteractionTriggerBase, EventActivator> s_activator
             = AccessTools.FieldRefAccess<InteractionTriggerBase, EventActivator>("m_defaultTriggerManager");
