@@ -21,7 +21,6 @@ namespace UnityEngine
             this.z = z;
         }
 
-        public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
 
@@ -96,7 +95,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; }
     }
 
     public class Object
@@ -190,7 +188,6 @@ namespace UnityEngine
         /// steps each coroutine that was running before the frame once; those of inactive objects stop.</summary>
         public static void Frame(float deltaTime)
         {
-            Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             var running = Coroutines.ToArray();
             foreach (var behaviour in Object.FindObjectsOfType<MonoBehaviour>())
