@@ -18,7 +18,7 @@ namespace Gathering
         public const string NAME = "Gathering";
         public const string VERSION = "1.0.0";
 
-        internal static new ManualLogSource Log;
+        internal static ManualLogSource Log;
 
         internal static ConfigEntry<float> Distance, Angle, HoldTime;
         internal static ConfigEntry<bool> NearestWins, FaceSource;
