@@ -1,7 +1,3 @@
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-
 namespace Gathering {
     /// <summary>
     /// Zero is None, so a default or unset value means no source.
