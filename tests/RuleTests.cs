@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Gathering.Tests
 {
-    /// <summary>The rules, branches and error paths that the jobs rest on.</summary>
+    /// <summary>The rules, branches and error paths that the features rest on.</summary>
     public class RuleTests : World
     {
         [Fact]

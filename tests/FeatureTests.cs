@@ -5,8 +5,8 @@ using Xunit;
 
 namespace Gathering.Tests
 {
-    /// <summary>One test a job of JOBS.md, through the plugin as BepInEx loads it.</summary>
-    public class JobTests : World
+    /// <summary>One test for each thing the plugin does, through the plugin as BepInEx loads it.</summary>
+    public class FeatureTests : World
     {
         [Fact]
         public void Load_BindsTheSettingsFileClampedAndPatchesWithoutWarning()
